@@ -63,7 +63,8 @@ namespace MivaRo.SmartZombies
             }
 
             // No forced chase in these states
-            if (zombie.currentState == MushroomZombie.State.RegainingControl || zombie.currentState == MushroomZombie.State.Eating || zombie.currentState == MushroomZombie.State.Recovering)
+            if (zombie.currentState == MushroomZombie.State.RegainingControl || zombie.currentState == MushroomZombie.State.Eating || zombie.currentState == MushroomZombie.State.Recovering ||
+                zombie.currentState == MushroomZombie.State.Dead || zombie.currentState == MushroomZombie.State.Stunned || zombie.currentState == MushroomZombie.State.Grabbed)
             {
                 isAggressive = false;
                 return;
