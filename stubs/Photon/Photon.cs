@@ -83,6 +83,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
+    using Player = Photon.Realtime.Player;
     using ExitGames.Client.Photon;
 
     public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }

@@ -98,6 +98,8 @@ namespace UnityEngine
             foreach (Collider c in Colliders(queryTriggerInteraction))
             {
                 Bounds b = c.bounds;
+                // As in the engine, a ray that starts inside a collider does not hit it.
+                if (b.Contains(origin)) continue;
                 float tMin = 0f, tMax = best;
                 int axis = -1;
                 bool hit = true;
