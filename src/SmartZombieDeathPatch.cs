@@ -1,5 +1,5 @@
 /*
- * After a zombie's state is set to DEAD, removes it from SmartZombieManager if SmartZombieTracking
+ * After a zombie's state is set to Dead, removes it from SmartZombieManager if SmartZombieTracking
  * reports a group id for it. Other state changes, and zombies with no group id, are left alone.
  */
 using HarmonyLib;
@@ -11,7 +11,7 @@ namespace MivaRo.SmartZombies
     {
         private static void Postfix(MushroomZombie __instance, MushroomZombie.State value)
         {
-            if (value != MushroomZombie.State.DEAD)
+            if (value != MushroomZombie.State.Dead)
             {
                 return;
             }

@@ -557,7 +557,7 @@ namespace MivaRo.SmartZombies
             // The count rises even for zombies that are already dead or held by a weapon, so they
             // still count toward the expected total without keeping the group open.
             group.RegisteredCount++;
-            if (zombie.currentState != MushroomZombie.State.Die
+            if (zombie.currentState != MushroomZombie.State.Dead
                 && !IsDefeatedBySupportedWeapon(zombie))
             {
                 group.Zombies.Add(zombie);
@@ -746,7 +746,7 @@ namespace MivaRo.SmartZombies
                 if (zombie == null) continue;
 
                 // Already dead
-                if (zombie.currentState == MushroomZombie.State.Die) continue;
+                if (zombie.currentState == MushroomZombie.State.Dead) continue;
 
                 // Not time yet
                 if (now < kvp.Value) continue;
@@ -763,7 +763,7 @@ namespace MivaRo.SmartZombies
                 if (zombie == null) continue;
                 // The state is checked again because the zombie may have died since the first
                 // pass.
-                if (zombie.currentState == MushroomZombie.State.Die) continue;
+                if (zombie.currentState == MushroomZombie.State.Dead) continue;
 
                 // Trigger NPCAi death logic without needing dontDie/scout setters
                 zombieDeathTimes.Remove(zombie);
@@ -800,7 +800,7 @@ namespace MivaRo.SmartZombies
                     {
                         group.Zombies.RemoveAt(i);
                     }
-                    else if (zombie.currentState == MushroomZombie.State.Die)
+                    else if (zombie.currentState == MushroomZombie.State.Dead)
                     {
                         // Only zombies in the Die state are scheduled for corpse cleanup;
                         // weapon-held zombies leave the group without a cleanup time.

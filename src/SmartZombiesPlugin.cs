@@ -78,8 +78,8 @@ namespace MivaRo.SmartZombies
         {
             if (harmony != null)
             {
-                // UnpatchSelf removes only patches made with this Harmony instance's id.
-                harmony.UnpatchSelf();
+                // UnpatchAll(Id) removes only patches made with this Harmony instance's id.
+                harmony.UnpatchAll(harmony.Id);
                 harmony = null;
             }
 

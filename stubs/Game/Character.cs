@@ -29,7 +29,10 @@ public class CharacterData
     public Item currentItem;
     public Character lastStoodOnPlayer;
     public Condor carrierCondor;
+    public ClimbHandle currentClimbHandle;
 }
+
+public class ClimbHandle : MonoBehaviour { }
 
 public class CharacterInput
 {
