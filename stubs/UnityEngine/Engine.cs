@@ -36,6 +36,7 @@ namespace UnityEngine
         /// <summary>Stand-in only: the host game's asset bundle registers what Load finds.</summary>
         public static void Add(string path, Object asset) => Assets[path] = asset;
         public static T Load<T>(string path) where T : Object => Assets.TryGetValue(path, out Object o) ? o as T : null;
+        public static T GetBuiltinResource<T>(string path) where T : Object, new() => Load<T>(path) ?? (T)(Assets[path] = new T { name = path });
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Assets.Values.OfType<T>().Concat(GameObject.Live.SelectMany(g => g.Components).OfType<T>())
                 .Concat(GameObject.Live.OfType<T>()).Distinct().ToArray();
@@ -304,4 +305,5 @@ namespace UnityEngine
     }
 
     public class CanvasRenderer : Component { }
+    public class Font : Object { }
 }

@@ -43,6 +43,7 @@ namespace UnityEngine.UI
     public class Text : Graphic
     {
         public string text = "";
+        public Font font;
         public int fontSize = 14;
     }
 
