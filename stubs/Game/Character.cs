@@ -155,6 +155,8 @@ public class Character : MonoBehaviourPun
         {
             data.fallSeconds = Mathf.Max(0f, data.fallSeconds - dt);
             data.currentRagdollControll = 0f;
+            // A fallen body slides to a stop on the ground.
+            if (data.isGrounded) rig.linearVelocity = new Vector3(rig.linearVelocity.x, 0f, rig.linearVelocity.z) * Mathf.Max(0f, 1f - dt * 5f);
         }
         else if (!data.dead && !data.passedOut)
         {
@@ -210,6 +212,7 @@ public class Character : MonoBehaviourPun
         }
     }
 
+    [PunRPC]
     public void RPCA_Fall(float seconds, float screenShake)
     {
         data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
@@ -222,6 +225,7 @@ public class Character : MonoBehaviourPun
         photonView.RPC(nameof(RPCA_Fall), RpcTarget.All, seconds, screenShake);
     }
 
+    [PunRPC]
     public void RPCA_PassOut()
     {
         data.passedOut = true;
@@ -229,6 +233,7 @@ public class Character : MonoBehaviourPun
         GlobalEvents.OnCharacterPassedOut?.Invoke(this);
     }
 
+    [PunRPC]
     public void RPCA_Die()
     {
         data.dead = true;
@@ -368,5 +373,5 @@ public class CharacterItems : MonoBehaviour
 
 public static class PlayerHandler
 {
-    public static bool Exists => Character.AllCharacters.Exists(c => c != null && c.player != null);
+    public static bool Exists => UnityEngine.Object.FindObjectOfType<Player>() != null;
 }
