@@ -54,11 +54,17 @@ public static class HostGame
         biome.biomeType = Biome.BiomeType.Tropics;
         biome.bounds = new Bounds(Vector3.zero, new Vector3(400f, 200f, 400f));
         new GameObject("Map").AddComponent<MapHandler>().biomes = new[] { biome };
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < 24; i++)
         {
             GameObject item = new GameObject("Coconut", typeof(Rigidbody), typeof(Collider), typeof(PhotonView), typeof(Item));
-            item.transform.position = new Vector3(-10f + i * 4f, 0f, 6f);
+            item.transform.position = new Vector3(-18f + (i % 12) * 3f, 0f, i < 12 ? 6f : 13f);
             item.GetComponent<Collider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+            foreach (string hand in new[] { "Hand_R", "Hand_L" })
+            {
+                Transform grip = new GameObject(hand).transform;
+                grip.SetParent(item.transform, false);
+                grip.localPosition = new Vector3(hand == "Hand_R" ? 0.2f : -0.2f, 0f, 0f);
+            }
         }
         foreach (string clip in new[] { "Au_Voice_Zombie_KnockedOut1", "Au_Voice_Zombie_KnockedOut2", "Au_DMG_Bodyhit_3" })
             Resources.Add("Audio/" + clip, AudioClip.Create(clip, 0.5f));

@@ -116,16 +116,31 @@ public class Character : MonoBehaviourPun
         refs.grabbing = GetComponent<CharacterGrabbing>();
         refs.movement = GetComponent<CharacterMovement>();
         refs.items = GetComponent<CharacterItems>();
-        // Every body part moves with the character's one rigidbody.
+        // Every body part is a child at its height on the standing body and moves with the character's one rigidbody.
         foreach (BodypartType type in Enum.GetValues(typeof(BodypartType)))
         {
-            Bodypart part = gameObject.AddComponent<Bodypart>();
+            GameObject partObject = new GameObject(type.ToString());
+            partObject.transform.SetParent(transform, false);
+            partObject.transform.localPosition = PartOffset(type);
+            Bodypart part = partObject.AddComponent<Bodypart>();
             part.partType = type;
-            part.Rig = Rig;
+            part.Rig = partObject.AddComponent<Rigidbody>();
+            part.Rig.jointedTo = Rig;
             refs.ragdoll.partDict[type] = part;
         }
         lastPosition = transform.position;
     }
+
+    private static Vector3 PartOffset(BodypartType type) => type switch
+    {
+        BodypartType.Hip => new Vector3(0f, 1f, 0f),
+        BodypartType.Torso => new Vector3(0f, 1.3f, 0f),
+        BodypartType.Head => new Vector3(0f, 1.7f, 0f),
+        BodypartType.Hand_R => new Vector3(0.4f, 1.2f, 0.2f),
+        BodypartType.Hand_L => new Vector3(-0.4f, 1.2f, 0.2f),
+        BodypartType.Foot_R => new Vector3(0.15f, 0.1f, 0f),
+        _ => new Vector3(-0.15f, 0.1f, 0f),
+    };
 
     private void Start()
     {

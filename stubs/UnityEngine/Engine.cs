@@ -163,7 +163,14 @@ namespace UnityEngine
         public bool isKinematic;
         public bool useGravity = true;
         public float mass = 1f;
-        public Vector3 linearVelocity;
+        private Vector3 velocity;
+        /// <summary>Stand-in only: a ragdoll part joined to this body moves, and takes forces, as the body.</summary>
+        internal Rigidbody jointedTo;
+        public Vector3 linearVelocity
+        {
+            get => jointedTo != null ? jointedTo.linearVelocity : velocity;
+            set { if (jointedTo != null) jointedTo.linearVelocity = value; else velocity = value; }
+        }
         public Vector3 angularVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -172,6 +179,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
+            if (jointedTo != null) { jointedTo.AddForce(force, mode); return; }
             if (isKinematic) return;
             linearVelocity += mode switch
             {
@@ -183,7 +191,7 @@ namespace UnityEngine
         }
         private void FixedUpdate()
         {
-            if (isKinematic) return;
+            if (isKinematic || jointedTo != null) return;
             if (useGravity) linearVelocity += gravity * Time.fixedDeltaTime;
             transform.position += linearVelocity * Time.fixedDeltaTime;
         }
