@@ -1,0 +1,117 @@
+// One test per job, each through the plug-in as SmartZombiesPlugin joins it, on the example host's game.
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using MivaRo.SmartZombies;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class JobTests : IDisposable
+{
+    // The settings path is read once per process, so every test shares one folder.
+    private static readonly string Config = Path.Combine(Path.GetTempPath(), "SmartZombiesTests", "config");
+    private static string SettingsFile => Path.Combine(Config, "SmartZombies.json");
+
+    public JobTests()
+    {
+        Directory.CreateDirectory(Config);
+        File.WriteAllText(SettingsFile, "{}");
+        HostGame.Boot(Config);
+    }
+
+    public void Dispose()
+    {
+        RunManager.Instance.EndGame();
+        EngineLoop.Reset();
+    }
+
+    private static void StartRun(Action<ZombieModeSettingsData> settings)
+    {
+        settings(ZombieModeSettings.Data);
+        ZombieModeSettings.Save();
+        HostGame.BuildIsland();
+        HostGame.SpawnPlayer(new Vector3(0f, 0f, 17.5f));
+        HostGame.Kiosk.StartGame();
+    }
+
+    [Fact]
+    public void Loading_writes_settings_applies_patches_and_adds_components()
+    {
+        Assert.True(File.Exists(SettingsFile));
+        Assert.Contains("\"zombieCount\": 3", File.ReadAllText(SettingsFile));
+        var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+        Assert.Contains("BoardingPass.Initialize", patched);
+        Assert.Contains("MushroomZombie.WalkTowards", patched);
+        Assert.Contains("DefaultPool.Instantiate", patched);
+        Assert.NotNull(SmartZombiesPlugin.Instance.GetComponent<SmartZombieSpawner>());
+        Assert.NotNull(SmartZombiesPlugin.Instance.GetComponent<SmartZombieManager>());
+    }
+
+    [Fact]
+    public void Menu_saves_changes_resets_defaults_and_switches_icon()
+    {
+        HostGame.Pass.Initialize();
+        Image icon = HostGame.Control<Image>("ZombieModeButton");
+        Sprite original = icon.sprite;
+        HostGame.Control<Button>("ZombieModeButton").Click();
+        HostGame.Control<Toggle>("Automatic Zombie Spawning").isOn = true;
+        Sprite normal = icon.sprite;
+        HostGame.Control<Toggle>("Chaos Mode").isOn = true;
+        HostGame.Control<InputField>("Zombie Count").Edit("25");
+        HostGame.Control<Toggle>("Kicking").isOn = false;
+        string json = File.ReadAllText(SettingsFile);
+        Assert.Contains("\"zombieCount\": 10", json);
+        Assert.Contains("\"chaosMode\": true", json);
+        Assert.Contains("\"normalMode\": false", json);
+        Assert.Contains("\"kicking\": false", json);
+        Assert.NotSame(original, normal);
+        Assert.NotSame(normal, icon.sprite);
+
+        HostGame.Control<Button>("Button " + ZombieModeLocalization.Get("SPAWN SETTINGS")).Click();
+        Assert.Same(original, icon.sprite);
+        Assert.Equal("3", HostGame.Control<InputField>("Zombie Count").text);
+        Assert.Contains("\"kicking\": false", File.ReadAllText(SettingsFile));
+    }
+
+    [Fact]
+    public void Settings_are_published_clamped_restored_on_join_and_cleared_at_run_end()
+    {
+        StartRun(d => { d.zombieCount = 7; d.automaticZombieSpawning = true; });
+        ZombieModeSettings.Data.zombieCount = 2;
+        Assert.True(ZombieModeSettings.IsRunActive);
+        Assert.Equal(7, ZombieModeSettings.ActiveData.zombieCount);
+        PhotonNetwork.JoinOfflineRoom("Island", PhotonNetwork.CurrentRoom.CustomProperties);
+        Assert.Equal(7, ZombieModeSettings.ActiveData.zombieCount);
+        RunManager.Instance.EndGame();
+        Assert.False(ZombieModeSettings.IsRunActive);
+        Assert.False(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("MivaRo_SZ_RunSettings"));
+    }
+
+    [Fact]
+    public void Chaos_mode_spawns_groups_on_the_interval_after_the_delay()
+    {
+        StartRun(d => { d.automaticZombieSpawning = true; d.chaosMode = true; d.normalMode = false; d.zombieRespawn = true; d.zombieCount = 2; d.initialSpawnDelay = 5f; d.spawnInterval = 20f; });
+        EngineLoop.Run(200, 0.02f);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<MushroomZombie>());
+        EngineLoop.Run(100, 0.02f);
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Length);
+        EngineLoop.Run(1000, 0.02f);
+        Assert.Equal(4, UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Length);
+    }
+
+    [Fact]
+    public void Normal_mode_waits_for_the_group_to_be_cleared()
+    {
+        StartRun(d => { d.automaticZombieSpawning = true; d.zombieCount = 1; d.initialSpawnDelay = 0f; d.spawnInterval = 10f; });
+        EngineLoop.Run(1000, 0.02f);
+        MushroomZombie zombie = UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Single();
+        zombie.GetComponent<Character>().RPCA_Die();
+        EngineLoop.Run(1200, 0.02f);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<MushroomZombie>(), z => z != zombie);
+    }
+}
