@@ -23,7 +23,12 @@ Console.WriteLine("SmartZombies.json:\n" + File.ReadAllText(Path.Combine(config,
 HostGame.BuildIsland();
 Character player = HostGame.SpawnPlayer(new Vector3(0f, 0f, 17.5f));
 HostGame.Kiosk.StartGame();
-EngineLoop.Run(6000, 0.02f);
+// Joining the room again, as a late client would, restores the published run settings.
+PhotonNetwork.JoinOfflineRoom("Island", PhotonNetwork.CurrentRoom.CustomProperties);
+EngineLoop.Run(3000, 0.02f);
+foreach (MushroomZombie zombie in UnityEngine.Object.FindObjectsOfType<MushroomZombie>()) zombie.GetComponent<Character>().RPCA_Die();
+EngineLoop.Run(3000, 0.02f);
 Console.WriteLine($"After {Time.time:0}s: {UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Length} zombies, player fell {player.data.fallSeconds > 0f}, dead {player.data.dead}");
 RunManager.Instance.EndGame();
 EngineLoop.Run(10, 0.02f);
+HostGame.Control<Button>("Button SPAWN SETTINGS").Click();
