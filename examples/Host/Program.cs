@@ -17,7 +17,7 @@ HostGame.Control<Toggle>("Chaos Mode").isOn = true;
 HostGame.Control<Toggle>("Zombie Respawn").isOn = true;
 HostGame.Control<InputField>("Initial Spawn Delay").Edit("2");
 HostGame.Control<InputField>("Spawn Interval").Edit("45");
-HostGame.Control<InputField>("Spawn Distance").Edit("12");
+HostGame.Control<InputField>("Spawn Distance").Edit("45");
 Console.WriteLine("SmartZombies.json:\n" + File.ReadAllText(Path.Combine(config, "SmartZombies.json")));
 
 HostGame.BuildIsland();

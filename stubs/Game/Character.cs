@@ -1,5 +1,5 @@
 // Stand-in for the host game's character: a body with one rigidbody and box collider that walks by
-// its input, stands on colliders below it, climbs walls it walks into, falls as a ragdoll for
+// its input (a 50 kg body), stands on colliders below it, climbs walls it walks into, falls as a ragdoll for
 // fallSeconds and can die. Players, bots and zombies all use it.
 using System;
 using System.Collections;
@@ -100,7 +100,7 @@ public class Character : MonoBehaviourPun
     public Player player => GetComponent<Player>();
     public bool isZombie => GetComponent<MushroomZombie>() != null;
     public bool IsPlayerControlled => !isBot && !isZombie;
-    public bool IsLocal => photonView != null && photonView.IsMine;
+    public bool IsLocal => IsPlayerControlled && photonView != null && photonView.IsMine;
     public Vector3 Center => transform.position + Vector3.up;
     public Vector3 VirtualCenter => Center;
     public Vector3 Head => transform.position + Vector3.up * 1.7f;
@@ -116,6 +116,7 @@ public class Character : MonoBehaviourPun
         refs.grabbing = GetComponent<CharacterGrabbing>();
         refs.movement = GetComponent<CharacterMovement>();
         refs.items = GetComponent<CharacterItems>();
+        Rig.mass = 50f;
         // Every body part is a child at its height on the standing body and moves with the character's one rigidbody.
         foreach (BodypartType type in Enum.GetValues(typeof(BodypartType)))
         {

@@ -39,6 +39,15 @@ public class JobTests : IDisposable
         HostGame.Kiosk.StartGame();
     }
 
+    private static string Logged(Action run)
+    {
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(log);
+        try { run(); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
     [Fact]
     public void Loading_writes_settings_applies_patches_and_adds_components()
     {
@@ -113,5 +122,54 @@ public class JobTests : IDisposable
         zombie.GetComponent<Character>().RPCA_Die();
         EngineLoop.Run(1200, 0.02f);
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<MushroomZombie>(), z => z != zombie);
+    }
+
+    [Theory, InlineData(true), InlineData(false)]
+    public void Smart_abilities_act_only_while_their_settings_are_on(bool on)
+    {
+        UnityEngine.Random.InitState(7);
+        string log = Logged(() =>
+        {
+            StartRun(d =>
+            {
+                d.automaticZombieSpawning = true; d.chaosMode = true; d.normalMode = false; d.zombieRespawn = true;
+                d.initialSpawnDelay = 2f; d.spawnInterval = 45f; d.spawnDistance = 45f;
+                d.climbingLunge = d.helpingHand = d.itemThrowing = d.kicking = d.grabbing = d.aggressiveRunning = d.zombieBoost = on;
+            });
+            EngineLoop.Run(3000, 0.02f);
+        });
+        foreach (string act in new[] { "Aggro activated", "Lunge timer started", "Picked up", "STARTING PAIR" })
+            Assert.True(on == log.Contains(act), act);
+    }
+
+    [Theory, InlineData(true), InlineData(false)]
+    public void Creatures_act_on_smart_zombies_only_while_their_settings_are_on(bool on)
+    {
+        StartRun(d =>
+        {
+            d.automaticZombieSpawning = true; d.initialSpawnDelay = 0f; d.spawnDistance = 50f; d.wakeOnSpawn = false; d.aggressiveRunning = false;
+            d.beetleInteraction = d.condorInteraction = d.jellyfishInteraction = d.spiderInteraction = d.venusFlytrapInteraction = on;
+        });
+        EngineLoop.Run(1000, 0.02f);
+        Character zombie = UnityEngine.Object.FindObjectsOfType<MushroomZombie>()[0].GetComponent<Character>();
+        foreach (Type creature in new[] { typeof(Beetle), typeof(SlipperyJellyfish), typeof(VenusFlyTrap), typeof(Condor), typeof(Spider) })
+        {
+            Vector3 start = zombie.Center;
+            GameObject go = new GameObject(creature.Name, typeof(PhotonView));
+            go.transform.position = start + Vector3.up * (creature == typeof(Spider) ? 5f : 0f);
+            if (creature == typeof(SlipperyJellyfish) || creature == typeof(VenusFlyTrap)) go.AddComponent<Collider>().size = Vector3.one * 3f;
+            if (creature == typeof(SlipperyJellyfish)) go.transform.SetParent(new GameObject("Jellyfish", typeof(PhotonView), typeof(TriggerRelay)).transform, true);
+            if (creature == typeof(Spider)) new GameObject("Trigger", typeof(Collider), typeof(SpiderTrigger)).transform.SetParent(go.transform, false);
+            go.AddComponent(creature);
+            float moved = 0f;
+            for (int i = 0; i < 100; i++)
+            {
+                EngineLoop.Tick(0.02f);
+                moved = Mathf.Max(moved, Vector3.Distance(start, zombie.Center));
+            }
+            Assert.True(on == moved > 0.5f, creature.Name);
+            UnityEngine.Object.Destroy(go);
+            EngineLoop.Run(20, 0.02f);
+        }
     }
 }
