@@ -147,7 +147,7 @@ public class JobTests : IDisposable
     {
         StartRun(d =>
         {
-            d.automaticZombieSpawning = true; d.initialSpawnDelay = 0f; d.spawnDistance = 50f; d.wakeOnSpawn = false; d.aggressiveRunning = false;
+            d.automaticZombieSpawning = true; d.zombieCount = 1; d.initialSpawnDelay = 0f; d.spawnDistance = 50f; d.wakeOnSpawn = false; d.aggressiveRunning = false;
             d.beetleInteraction = d.condorInteraction = d.jellyfishInteraction = d.spiderInteraction = d.venusFlytrapInteraction = on;
         });
         EngineLoop.Run(1000, 0.02f);
@@ -171,5 +171,39 @@ public class JobTests : IDisposable
             UnityEngine.Object.Destroy(go);
             EngineLoop.Run(20, 0.02f);
         }
+    }
+
+    [Fact]
+    public void Spawned_zombies_are_tracked_apart_from_the_game_woken_and_dropped_when_dead()
+    {
+        StartRun(d => { d.automaticZombieSpawning = true; d.zombieCount = 1; d.initialSpawnDelay = 0f; });
+        EngineLoop.Run(1000, 0.02f);
+        MushroomZombie zombie = UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Single();
+        Assert.DoesNotContain(zombie, ZombieManager.Instance.zombies);
+        Assert.Contains(zombie, SmartZombieManager.Instance.SmartZombies);
+        Assert.NotEqual(MushroomZombie.State.Sleeping, zombie.currentState);
+        zombie.currentState = MushroomZombie.State.Dead;
+        Assert.DoesNotContain(zombie, SmartZombieManager.Instance.SmartZombies);
+    }
+
+    [Fact]
+    public void Crisis_zombie_mod_is_used_when_present_and_a_missing_mod_is_logged_and_skipped()
+    {
+        string log = Logged(() => HostGame.Boot(Config));
+        Assert.Contains("[ZombieCrisis] Red Point Light disabled.", log);
+        Assert.Contains("plugin type not found!", log);
+        new ZombieCrisis.CrisisZombieMarker().CreateWarningLight();
+        Assert.False(ZombieCrisis.CrisisZombieMarker.LightCreated);
+    }
+}
+
+namespace ZombieCrisis
+{
+    // The crisis-zombie mod's marker, as the compatibility patch looks it up by name.
+    public class CrisisZombieMarker
+    {
+        public static bool LightCreated;
+        public void CreateWarningLight() => LightCreated = true;
+        public void Initialize(MushroomZombie zombie, float delay) { }
     }
 }
