@@ -14,8 +14,8 @@ using Xunit;
 public class JobTests : IDisposable
 {
     // The settings path is read once per process, so every test shares one folder.
-    private static readonly string Config = Path.Combine(Path.GetTempPath(), "SmartZombiesTests", "config");
-    private static string SettingsFile => Path.Combine(Config, "SmartZombies.json");
+    internal static readonly string Config = Path.Combine(Path.GetTempPath(), "SmartZombiesTests", "config");
+    internal static string SettingsFile => Path.Combine(Config, "SmartZombies.json");
 
     public JobTests()
     {

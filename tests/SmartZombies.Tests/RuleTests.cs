@@ -1,10 +1,14 @@
-// The rules the jobs rest on: clamping and the one-mode rule of the settings, and localization fallback.
+// The rules the jobs rest on: clamping and the one-mode rule of the settings, loading a broken
+// settings file, and localization fallback.
 using System.IO;
 using MivaRo.SmartZombies;
 using Xunit;
 
 public class RuleTests
 {
+    // The settings path is fixed the first time the settings are touched, so it is the jobs' folder.
+    static RuleTests() => BepInEx.Paths.ConfigPath = JobTests.Config;
+
     [Fact]
     public void Normalize_clamps_numbers_and_keeps_exactly_one_mode()
     {
@@ -12,6 +16,18 @@ public class RuleTests
         typeof(ZombieModeSettings).GetMethod("Normalize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { d });
         Assert.Equal((1, 1200f, 3f, 12f, 0f), (d.zombieCount, d.spawnInterval, d.zombieLifetime, d.spawnDistance, d.initialSpawnDelay));
         Assert.True(d.normalMode && !d.chaosMode);
+    }
+
+    [Fact]
+    public void A_broken_settings_file_loads_the_defaults_and_is_left_as_it_was()
+    {
+        Directory.CreateDirectory(JobTests.Config);
+        File.WriteAllText(JobTests.SettingsFile, "{ zombieCount: ");
+        ZombieModeSettings.Data.zombieCount = 9;
+        ZombieModeSettings.Load();
+        Assert.Equal(3, ZombieModeSettings.Data.zombieCount);
+        Assert.Equal(3, ZombieModeSettings.ActiveData.zombieCount);
+        Assert.Equal("{ zombieCount: ", File.ReadAllText(JobTests.SettingsFile));
     }
 
     [Fact]
