@@ -153,7 +153,14 @@ namespace UnityEngine
                 Component clone = (Component)Activator.CreateInstance(c.GetType(), true);
                 clone.Attach(copy);
                 copy.Components.Add(clone);
-                foreach (FieldInfo f in AllFields(c.GetType())) f.SetValue(clone, Remap(f.GetValue(c), this, copy));
+                foreach (FieldInfo f in AllFields(c.GetType()))
+                {
+                    // Each copy gets its own plain objects, as the engine gives it: arrays are copied, other
+                    // plain objects are left to the copy's own field initialisers.
+                    object value = f.GetValue(c);
+                    if (value is Array array) f.SetValue(clone, array.Clone());
+                    else if (value == null || value is Object || value is string || value.GetType().IsValueType) f.SetValue(clone, Remap(value, this, copy));
+                }
             }
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform);
             copy.awoken = true;
