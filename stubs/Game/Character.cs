@@ -203,29 +203,34 @@ public class Character : MonoBehaviourPun
         if (move.sqrMagnitude > 0.01f && refs.climbing != null && refs.climbing.TryStartClimb(move.normalized)) rig.linearVelocity = Vector3.zero;
     }
 
-    /// <summary>Height of the highest non-character collider top under the feet, or -infinity.</summary>
-    internal float GroundHeight(Vector3 at)
+    /// <summary>Height of the highest collider top under the feet, or -infinity; another character's body
+    /// counts (half of it while crouching) and is returned as the character stood on.</summary>
+    private float GroundHeight(Vector3 at, out Character stoodOn)
     {
         float best = float.NegativeInfinity;
+        stoodOn = null;
         foreach (Collider c in FindObjectsOfType<Collider>())
         {
-            if (!c.enabled || c.isTrigger || c.GetComponentInParent<Character>() != null) continue;
+            Character other = c.GetComponentInParent<Character>();
+            if (!c.enabled || c.isTrigger || other == this) continue;
             Bounds b = c.bounds;
+            float top = other != null && other.input.crouchIsPressed ? b.center.y : b.max.y;
             if (at.x < b.min.x || at.x > b.max.x || at.z < b.min.z || at.z > b.max.z) continue;
-            if (b.max.y <= at.y + 0.5f && b.max.y > best) best = b.max.y;
+            if (top <= at.y + 0.5f && top > best) { best = top; stoodOn = other; }
         }
         return best;
     }
 
     private void StandOnGround(Rigidbody rig)
     {
-        float ground = GroundHeight(transform.position);
+        float ground = GroundHeight(transform.position, out Character stoodOn);
         data.isGrounded = !data.isClimbing && transform.position.y <= ground + 0.05f;
         if (data.isGrounded && rig.linearVelocity.y <= 0f)
         {
             transform.position = new Vector3(transform.position.x, ground, transform.position.z);
             rig.linearVelocity = new Vector3(rig.linearVelocity.x, 0f, rig.linearVelocity.z);
         }
+        if (data.isGrounded && stoodOn != null) { data.lastStoodOnPlayer = stoodOn; data.sinceStandOnPlayer = 0f; }
     }
 
     [PunRPC]
@@ -306,6 +311,7 @@ public class CharacterClimbing : MonoBehaviour
 {
     public Vector2 playerSlide;
     private Collider wall;
+    private Vector3 steppedClimbPos;
 
     private bool AcceptableGrabAngle(Vector3 normal, Collider collider) =>
         collider != null && !collider.isTrigger && Vector3.Angle(normal, Vector3.up) > 50f;
@@ -320,7 +326,7 @@ public class CharacterClimbing : MonoBehaviour
         wall = hit.collider;
         character.data.isClimbing = true;
         character.data.climbNormal = hit.normal;
-        character.data.climbPos = hit.point;
+        character.data.climbPos = steppedClimbPos = hit.point;
         return true;
     }
 
@@ -331,9 +337,10 @@ public class CharacterClimbing : MonoBehaviour
         if (wall == null) { character.data.isClimbing = false; return; }
         Vector3 up = Vector3.up, side = Vector3.Cross(character.data.climbNormal, Vector3.up);
         Vector2 move = character.input.movementInput * character.climbSpeed + playerSlide;
-        transform.position += (up * move.y + side * move.x) * dt;
+        // A change made to climbPos since the last step (a pull by another script) moves the climber too.
+        transform.position += (up * move.y + side * move.x) * dt + character.data.climbPos - steppedClimbPos;
         playerSlide *= Mathf.Max(0f, 1f - dt * 5f);
-        character.data.climbPos = transform.position;
+        character.data.climbPos = steppedClimbPos = transform.position;
         Bounds b = wall.bounds;
         if (transform.position.y >= b.max.y)
         {

@@ -172,6 +172,7 @@ public class MushroomZombie : MonoBehaviourPun
     {
         currentTarget = target;
         sinceLookForTarget = -forceTime;
+        lastSeenTargetPosition = target.Center;
     }
 
     private void LookAt(Vector3 position)
