@@ -1,5 +1,5 @@
 // Stand-in for the host game's character: a body with one rigidbody and box collider that walks by
-// its input (a 50 kg body), stands on colliders below it, climbs walls it walks into, falls as a ragdoll for
+// its input (a 50 kg body), stands on colliders below it (other characters too), climbs walls it walks into, falls as a ragdoll for
 // fallSeconds and can die. Players, bots and zombies all use it.
 using System;
 using System.Collections;
@@ -101,7 +101,8 @@ public class Character : MonoBehaviourPun
     public bool isZombie => GetComponent<MushroomZombie>() != null;
     public bool IsPlayerControlled => !isBot && !isZombie;
     public bool IsLocal => IsPlayerControlled && photonView != null && photonView.IsMine;
-    public Vector3 Center => transform.position + Vector3.up;
+    // The centre of mass sits low, half a metre above the feet.
+    public Vector3 Center => transform.position + Vector3.up * 0.5f;
     public Vector3 VirtualCenter => Center;
     public Vector3 Head => transform.position + Vector3.up * 1.7f;
     public Rigidbody Rig => GetComponent<Rigidbody>();

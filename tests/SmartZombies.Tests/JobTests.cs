@@ -30,13 +30,14 @@ public class JobTests : IDisposable
         EngineLoop.Reset();
     }
 
-    private static void StartRun(Action<ZombieModeSettingsData> settings)
+    private static Character StartRun(Action<ZombieModeSettingsData> settings)
     {
         settings(ZombieModeSettings.Data);
         ZombieModeSettings.Save();
         HostGame.BuildIsland();
-        HostGame.SpawnPlayer(new Vector3(0f, 0f, 17.5f));
+        Character player = HostGame.SpawnPlayer(new Vector3(0f, 0f, 17.5f));
         HostGame.Kiosk.StartGame();
+        return player;
     }
 
     private static string Logged(Action run)
@@ -130,15 +131,19 @@ public class JobTests : IDisposable
         UnityEngine.Random.InitState(7);
         string log = Logged(() =>
         {
-            StartRun(d =>
+            Character player = StartRun(d =>
             {
                 d.automaticZombieSpawning = true; d.chaosMode = true; d.normalMode = false; d.zombieRespawn = true;
                 d.initialSpawnDelay = 2f; d.spawnInterval = 45f; d.spawnDistance = 45f;
                 d.climbingLunge = d.helpingHand = d.itemThrowing = d.kicking = d.grabbing = d.aggressiveRunning = d.zombieBoost = on;
             });
+            // The player hangs on the cliff, within a grab's reach from its foot.
+            player.input.movementInput = Vector2.up;
+            EngineLoop.Run(40, 0.02f);
+            player.input.movementInput = Vector2.zero;
             EngineLoop.Run(3000, 0.02f);
         });
-        foreach (string act in new[] { "Aggro activated", "Lunge timer started", "Picked up", "STARTING PAIR" })
+        foreach (string act in new[] { "Aggro activated", "Lunge timer started", "Picked up", "STARTING PAIR", "Boost triggered", "started grabbing" })
             Assert.True(on == log.Contains(act), act);
     }
 
@@ -156,7 +161,7 @@ public class JobTests : IDisposable
         {
             Vector3 start = zombie.Center;
             GameObject go = new GameObject(creature.Name, typeof(PhotonView));
-            go.transform.position = start + Vector3.up * (creature == typeof(Spider) ? 5f : 0f);
+            go.transform.position = zombie.transform.position + Vector3.up * (creature == typeof(Spider) ? 6f : 1f);
             if (creature == typeof(SlipperyJellyfish) || creature == typeof(VenusFlyTrap)) go.AddComponent<Collider>().size = Vector3.one * 3f;
             if (creature == typeof(SlipperyJellyfish)) go.transform.SetParent(new GameObject("Jellyfish", typeof(PhotonView), typeof(TriggerRelay)).transform, true);
             if (creature == typeof(Spider)) new GameObject("Trigger", typeof(Collider), typeof(SpiderTrigger)).transform.SetParent(go.transform, false);
