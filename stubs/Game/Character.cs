@@ -1,5 +1,5 @@
 // Stand-in for the host game's character: a body with one rigidbody and box collider that walks by
-// its input (a 50 kg body), stands on colliders below it (other characters too), climbs walls it walks into, falls as a ragdoll for
+// its input facing its look direction (a 50 kg body), stands on colliders below it (other characters too), climbs walls it walks into, falls as a ragdoll for
 // fallSeconds and can die. Players, bots and zombies all use it.
 using System;
 using System.Collections;
@@ -193,6 +193,7 @@ public class Character : MonoBehaviourPun
     private void Walk(Rigidbody rig)
     {
         Vector3 flat = data.lookDirection_Flat.sqrMagnitude > 0.001f ? data.lookDirection_Flat.normalized : Vector3.forward;
+        transform.rotation = Quaternion.LookRotation(flat);
         Vector3 right = Vector3.Cross(Vector3.up, flat);
         Vector3 move = flat * input.movementInput.y + right * input.movementInput.x;
         data.isSprinting = input.sprintIsPressed && move.sqrMagnitude > 0.01f;
@@ -204,19 +205,20 @@ public class Character : MonoBehaviourPun
         if (move.sqrMagnitude > 0.01f && refs.climbing != null && refs.climbing.TryStartClimb(move.normalized)) rig.linearVelocity = Vector3.zero;
     }
 
-    /// <summary>Height of the highest collider top under the feet, or -infinity; another character's body
-    /// counts (half of it while crouching) and is returned as the character stood on.</summary>
+    /// <summary>Height of the highest collider top under the body's footprint, or -infinity; another character's
+    /// body counts (half of it while crouching) and is returned as the character stood on.</summary>
     private float GroundHeight(Vector3 at, out Character stoodOn)
     {
         float best = float.NegativeInfinity;
         stoodOn = null;
+        Vector3 half = GetComponent<Collider>() is Collider own ? own.bounds.extents : Vector3.zero;
         foreach (Collider c in FindObjectsOfType<Collider>())
         {
             Character other = c.GetComponentInParent<Character>();
             if (!c.enabled || c.isTrigger || other == this) continue;
             Bounds b = c.bounds;
             float top = other != null && other.input.crouchIsPressed ? b.center.y : b.max.y;
-            if (at.x < b.min.x || at.x > b.max.x || at.z < b.min.z || at.z > b.max.z) continue;
+            if (at.x < b.min.x - half.x || at.x > b.max.x + half.x || at.z < b.min.z - half.z || at.z > b.max.z + half.z) continue;
             if (top <= at.y + 0.5f && top > best) { best = top; stoodOn = other; }
         }
         return best;
