@@ -802,7 +802,7 @@ namespace MivaRo.SmartZombies
                     }
                     else if (zombie.currentState == MushroomZombie.State.Dead)
                     {
-                        // Only zombies in the Die state are scheduled for corpse cleanup;
+                        // Only zombies in the Dead state are scheduled for corpse cleanup;
                         // weapon-held zombies leave the group without a cleanup time.
                         NotifyZombieDied(zombie);
                         group.Zombies.RemoveAt(i);

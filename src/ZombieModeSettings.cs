@@ -387,7 +387,7 @@ namespace MivaRo.SmartZombies
         /// spawnDistance of 0 or less becomes 12, which then stays 12, while 3 is positive and is
         /// clamped up to 5.
         /// </summary>
-        private static void Normalize(ZombieModeSettingsData settings)
+        internal static void Normalize(ZombieModeSettingsData settings)
         {
             settings.zombieCount = Mathf.Clamp(settings.zombieCount, 1, 10);
             settings.spawnInterval = Mathf.Clamp(settings.spawnInterval, 10f, 1200f);

@@ -73,7 +73,8 @@ namespace MivaRo.SmartZombies
                 () => D.chaosMode, v => { D.chaosMode = v; D.normalMode = !v; });
             AddLabel(null, ZombieModeLocalization.Get("ChaosModeWarningDescription"));
             AddLabel("Spawn Near Players", null);
-            AddNumber("Spawn Distance", () => D.spawnDistance, v => D.spawnDistance = v, 5f, 100f, false);
+            // Normalize turns 0 or less into 12 before its 5-100 clamp, so the row leaves the low end to it.
+            AddNumber("Spawn Distance", () => D.spawnDistance, v => { D.spawnDistance = v; ZombieModeSettings.Normalize(D); }, float.NegativeInfinity, 100f, false);
             AddToggle("Zombie Respawn", null, () => D.zombieRespawn, v => D.zombieRespawn = v);
             AddNumber("Spawn Interval", () => D.spawnInterval, v => D.spawnInterval = v, 10f, 1200f, false);
             AddNumber("Initial Spawn Delay", () => D.initialSpawnDelay, v => D.initialSpawnDelay = v, 0f, 600f, false);

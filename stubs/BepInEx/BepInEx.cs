@@ -8,15 +8,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = System.Version.Parse(Version);
-        }
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
     }
 
     public static class Paths
@@ -39,19 +32,11 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        /// <summary>Every line any source writes, for the host program to show or keep.</summary>
-        public static event Action<string> Logged;
         public string SourceName { get; }
         public ManualLogSource(string sourceName) => SourceName = sourceName;
-        private void Write(string level, object data)
-        {
-            string line = $"[{level,-7}:{SourceName}] {data}";
-            Console.WriteLine(line);
-            Logged?.Invoke(line);
-        }
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }

@@ -250,14 +250,6 @@ public class Character : MonoBehaviourPun
     }
 
     [PunRPC]
-    public void RPCA_PassOut()
-    {
-        data.passedOut = true;
-        data.fullyPassedOut = true;
-        GlobalEvents.OnCharacterPassedOut?.Invoke(this);
-    }
-
-    [PunRPC]
     public void RPCA_Die()
     {
         data.dead = true;

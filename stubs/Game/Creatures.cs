@@ -13,20 +13,17 @@ public class Item : MonoBehaviourPun
     public ItemState itemState = ItemState.Ground;
     public Rigidbody rig;
     public bool rightHandOnly;
-    public Character holderCharacter;
-    public int lastThrownViewID = -1;
 
     private void Awake() => rig = GetComponent<Rigidbody>();
 
     private void SetState(ItemState state, Character holder)
     {
         itemState = state;
-        holderCharacter = state == ItemState.Held ? holder : null;
         if (rig != null) rig.isKinematic = state == ItemState.Held;
     }
 
     [PunRPC]
-    public void RPC_SetThrownData(int throwerViewID, float throwCharge) => lastThrownViewID = throwerViewID;
+    public void RPC_SetThrownData(int throwerViewID, float throwCharge) { }
 
     private void FixedUpdate()
     {

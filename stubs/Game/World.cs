@@ -12,24 +12,16 @@ public class RunManager : MonoBehaviour
 {
     public static RunManager Instance;
     public bool runStarted;
-    public float timeSinceRunStarted;
 
     private void Awake() => Instance = this;
-    private void Update() { if (runStarted) timeSinceRunStarted += Time.deltaTime; }
 
-    public void StartRun()
-    {
-        runStarted = true;
-        timeSinceRunStarted = 0f;
-    }
+    public void StartRun() => runStarted = true;
 
     public void EndGame() => runStarted = false;
 }
 
 public class AirportCheckInKiosk : MonoBehaviour
 {
-    public string loadedScene;
-
     /// <summary>The interacting player starts the game; the master then loads the island.</summary>
     public void StartGame()
     {
@@ -39,20 +31,13 @@ public class AirportCheckInKiosk : MonoBehaviour
     /// <summary>Loads the island, which starts the run.</summary>
     public void LoadIslandMaster()
     {
-        loadedScene = "Island";
         RunManager.Instance?.StartRun();
     }
 }
 
 public class BoardingPass : MonoBehaviour
 {
-    public bool isOpen;
-
-    public void Initialize()
-    {
-        isOpen = true;
-        gameObject.SetActive(true);
-    }
+    public void Initialize() => gameObject.SetActive(true);
 }
 
 public class BadgeData
@@ -133,6 +118,5 @@ public static class HelperFunctions
 
 public class SFX_Instance
 {
-    public List<Vector3> playedAt = new List<Vector3>();
-    public void Play(Vector3 position) => playedAt.Add(position);
+    public void Play(Vector3 position) { }
 }

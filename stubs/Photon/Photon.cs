@@ -29,9 +29,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -43,7 +41,6 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber { get; internal set; }
-        public string NickName { get; set; } = "Player";
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
         public bool IsMasterClient => PhotonNetwork.IsMasterClient && IsLocal;
     }
@@ -52,7 +49,6 @@ namespace Photon.Realtime
     {
         public string Name { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public int PlayerCount => 1;
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
@@ -78,7 +74,7 @@ namespace Photon.Realtime
 
     public interface IOnEventCallback { void OnEvent(EventData photonEvent); }
     public interface IInRoomCallbacks { void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged); }
-    public interface IMatchmakingCallbacks { void OnJoinedRoom(); void OnLeftRoom(); }
+    public interface IMatchmakingCallbacks { void OnJoinedRoom(); }
 }
 
 namespace Photon.Pun
@@ -111,7 +107,7 @@ namespace Photon.Pun
             GameObject prefab = Resources.Load<GameObject>(prefabId);
             if (prefab == null)
             {
-                Debug.LogError("DefaultPool failed to load \"" + prefabId + "\". Make sure it's in a \"Resources\" folder.");
+                Debug.LogError("No resource named " + prefabId + " to build a networked object from.");
                 return null;
             }
             bool wasActive = prefab.activeSelf;
@@ -151,12 +147,6 @@ namespace Photon.Pun
             foreach (IMatchmakingCallbacks target in Targets<IMatchmakingCallbacks>()) target.OnJoinedRoom();
         }
 
-        public static void LeaveRoom()
-        {
-            CurrentRoom = null;
-            foreach (IMatchmakingCallbacks target in Targets<IMatchmakingCallbacks>()) target.OnLeftRoom();
-        }
-
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (!InRoom) return false;
@@ -170,7 +160,7 @@ namespace Photon.Pun
         {
             if (!InRoom)
             {
-                Debug.LogError("Failed to Instantiate prefab: " + prefabName + ". Client should be in a room.");
+                Debug.LogError("Cannot create " + prefabName + " over the network outside a room.");
                 return null;
             }
             GameObject go = PrefabPool.Instantiate(prefabName, position, rotation);
@@ -264,7 +254,6 @@ namespace Photon.Pun
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
         public virtual void OnJoinedRoom() { }
-        public virtual void OnLeftRoom() { }
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
     }
 }

@@ -13,18 +13,11 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
-        public static event Action<string> Logged;
-        private static void Write(string level, object message)
-        {
-            string line = $"[{level}] {message}";
-            Console.WriteLine(line);
-            Logged?.Invoke(line);
-        }
+        private static void Write(string level, object message) => Console.WriteLine($"[{level}] {message}");
         public static void Log(object message) => Write("Info", message);
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
@@ -153,8 +146,6 @@ namespace UnityEngine
             var key = (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
             if (ignore) Ignored.Add(key); else Ignored.Remove(key);
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) =>
-            Ignored.Contains((Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID())));
     }
 
     /// <summary>Integrates its velocity into its transform each FixedUpdate unless kinematic.</summary>
@@ -211,7 +202,6 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -249,7 +239,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture?.name };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
@@ -266,12 +255,10 @@ namespace UnityEngine
         public float normalizedTime;
     }
 
-    /// <summary>Keeps the current state and the triggers set; plays nothing.</summary>
+    /// <summary>Keeps the current state; plays nothing.</summary>
     public class Animator : Behaviour
     {
         public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>();
-        public readonly HashSet<string> Triggers = new HashSet<string>();
-        public string CurrentState = "Idle";
         private int currentHash = StringToHash("Idle");
         private float stateStart;
 
@@ -280,18 +267,16 @@ namespace UnityEngine
             new AnimatorStateInfo { fullPathHash = currentHash, normalizedTime = Time.time - stateStart };
         public void CrossFade(string stateName, float normalizedTransitionDuration)
         {
-            CurrentState = stateName;
             currentHash = StringToHash(stateName);
             stateStart = Time.time;
         }
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset)
         {
-            CurrentState = stateHashName.ToString();
             currentHash = stateHashName;
             stateStart = Time.time - normalizedTimeOffset;
         }
-        public void SetTrigger(string name) => Triggers.Add(name);
-        public void ResetTrigger(string name) => Triggers.Remove(name);
+        public void SetTrigger(string name) { }
+        public void ResetTrigger(string name) { }
     }
 
     public class AudioClip : Object
@@ -308,8 +293,7 @@ namespace UnityEngine
         public float spatialBlend;
         public float minDistance = 1f;
         public float maxDistance = 500f;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = clip != null;
+        public void Play() { }
     }
 
     public class CanvasRenderer : Component { }

@@ -70,14 +70,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            float h = degrees * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(h);
-            return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(h));
-        }
-        public static Quaternion Euler(float x, float y, float z) =>
-            AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
@@ -110,7 +102,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
@@ -121,11 +112,7 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static int RoundToInt(float f) => (int)MathF.Round(f);
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
     }
 
     public static class Random

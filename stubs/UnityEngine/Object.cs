@@ -42,7 +42,6 @@ namespace UnityEngine
             else if (obj is Component c) c.DestroyNow();
             else obj.destroyed = true;
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -204,7 +203,6 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
-        public string tag { get; set; } = "Untagged";
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -288,8 +286,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    public class WaitForFixedUpdate { }
-
     [AttributeUsage(AttributeTargets.Class)]
     public class DefaultExecutionOrder : Attribute
     {
@@ -312,7 +308,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in EngineLoop.Coroutines.Where(c => c.Owner == (object)this).ToArray()) StopCoroutine(c);
         }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -338,7 +333,6 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public int GetSiblingIndex() => parent == null ? 0 : parent.Children.IndexOf(this);
         public Transform Find(string childName) => Children.FirstOrDefault(c => c.name == childName);
@@ -357,8 +351,6 @@ namespace UnityEngine
         }
         public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation) { position = newPosition; rotation = newRotation; }
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
     }
 
@@ -389,7 +381,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.fixedDeltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             List<MonoBehaviour> live = Object.FindObjectsOfType<MonoBehaviour>()
                 .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
             foreach (MonoBehaviour b in live.Where(b => b.enabled && !b.started).ToArray())

@@ -9,7 +9,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
     }
 
@@ -17,7 +16,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action<T>> listeners = new List<Action<T>>();
         public void AddListener(Action<T> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T value) { foreach (Action<T> a in listeners.ToArray()) a(value); }
     }
 }
@@ -29,7 +27,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color = Color.white;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class Image : Graphic

@@ -52,7 +52,6 @@ public class JobTests : IDisposable
     [Fact]
     public void Loading_writes_settings_applies_patches_and_adds_components()
     {
-        Assert.True(File.Exists(SettingsFile));
         Assert.Contains("\"zombieCount\": 3", File.ReadAllText(SettingsFile));
         var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
         Assert.Contains("BoardingPass.Initialize", patched);
@@ -74,6 +73,11 @@ public class JobTests : IDisposable
         HostGame.Control<Toggle>("Chaos Mode").isOn = true;
         HostGame.Control<InputField>("Zombie Count").Edit("25");
         HostGame.Control<Toggle>("Kicking").isOn = false;
+        foreach (var (typed, kept) in new[] { ("0", "12"), ("-4", "12"), ("3", "5"), ("250", "100") })
+        {
+            HostGame.Control<InputField>("Spawn Distance").Edit(typed);
+            Assert.Equal(kept, HostGame.Control<InputField>("Spawn Distance").text);
+        }
         string json = File.ReadAllText(SettingsFile);
         Assert.Contains("\"zombieCount\": 10", json);
         Assert.Contains("\"chaosMode\": true", json);
