@@ -182,6 +182,27 @@ public class JobTests : IDisposable
         }
     }
 
+    [Theory, InlineData(true), InlineData(false)]
+    public void A_chasing_zombie_slips_on_a_peel_only_while_the_setting_is_on(bool on)
+    {
+        UnityEngine.Random.InitState(7);
+        Character player = StartRun(d => { d.automaticZombieSpawning = true; d.zombieCount = 1; d.initialSpawnDelay = 0f; d.aggressiveRunning = false; d.bananaPeelSlipping = on; });
+        player.transform.position = new Vector3(0f, 0f, -100f);
+        EngineLoop.Run(1000, 0.02f);
+        Character zombie = UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Single().GetComponent<Character>();
+        zombie.transform.position = player.transform.position + new Vector3(12f, 0f, 0f);
+        GameObject peel = new GameObject("Peel", typeof(Rigidbody), typeof(Collider), typeof(PhotonView), typeof(Item), typeof(BananaPeel));
+        peel.GetComponent<Collider>().size = new Vector3(0.2f, 0.05f, 0.2f);
+        peel.transform.position = player.transform.position + new Vector3(6f, 0f, 0f);
+        float fall = 0f;
+        for (int i = 0; i < 300; i++)
+        {
+            EngineLoop.Tick(0.02f);
+            fall = Mathf.Max(fall, zombie.data.fallSeconds);
+        }
+        Assert.Equal(on, fall >= 2f);
+    }
+
     [Fact]
     public void Spawned_zombies_are_tracked_apart_from_the_game_woken_and_dropped_when_dead()
     {
