@@ -172,13 +172,19 @@ namespace MivaRo.SmartZombies
         }
 
         /// <summary>
-        /// Keeps one group at a time: spawn, wait until that group is reported complete or the run
-        /// ends, then wait spawnInterval seconds. A failed spawn retries after 2 seconds without
-        /// the interval.
+        /// Keeps one group at a time: after any group left by a previous master completes, spawn,
+        /// wait until that group is reported complete or the run ends, then wait spawnInterval
+        /// seconds. A failed spawn retries after 2 seconds without the interval.
         /// </summary>
         private IEnumerator NormalSpawnRoutine()
         {
             yield return WaitForInitialSpawnDelay();
+
+            // A group left by a previous master is awaited before the first spawn.
+            while (runActive && normalActiveGroupId != 0)
+            {
+                yield return null;
+            }
 
             while (runActive && ZombieModeSettings.ActiveData.automaticZombieSpawning) 
             {

@@ -123,6 +123,12 @@ public class JobTests : IDisposable
     {
         StartRun(d => { d.automaticZombieSpawning = true; d.zombieCount = 1; d.initialSpawnDelay = 0f; d.spawnInterval = 10f; });
         EngineLoop.Run(1000, 0.02f);
+        // Master control is lost for a frame and taken again: the group still alive is awaited.
+        var properties = PhotonNetwork.CurrentRoom.CustomProperties;
+        typeof(PhotonNetwork).GetProperty("CurrentRoom").SetValue(null, null);
+        EngineLoop.Tick(0.02f);
+        PhotonNetwork.JoinOfflineRoom("Island", properties);
+        EngineLoop.Run(100, 0.02f);
         MushroomZombie zombie = UnityEngine.Object.FindObjectsOfType<MushroomZombie>().Single();
         zombie.GetComponent<Character>().RPCA_Die();
         EngineLoop.Run(1200, 0.02f);
