@@ -48,7 +48,8 @@ namespace MivaRo.SmartZombies
 
         /// <summary>
         /// View IDs of players currently grabbed by any zombie on this client. Entries are added in
-        /// RPC_StartGrab and removed in RPC_StopGrab, on every client.
+        /// RPC_StartGrab and removed in RPC_StopGrab, on every client, or when the zombie is
+        /// destroyed.
         /// </summary>
         private static readonly HashSet<int> ActiveTargets =
             new HashSet<int>();
@@ -217,10 +218,16 @@ namespace MivaRo.SmartZombies
         void FixedUpdate()
             {
             if (!isGrabbing ||
-                grabbedCharacter == null ||
-                grabbedView == null ||
                 zombieCharacter == null)
                 return;
+
+            // A grabbed player who left the room or was destroyed ends the grab.
+            if (grabbedCharacter == null ||
+                grabbedView == null)
+            {
+                StopGrab();
+                return;
+            }
 
             if (!ZombieModeSettings.ActiveData.grabbing)
             {
@@ -295,7 +302,8 @@ namespace MivaRo.SmartZombies
 
         /// <summary>
         /// Ends the grab on all clients. Only the grabbed player's owner sends the RPC, so the
-        /// client that moves the player decides when the grab ends.
+        /// client that moves the player decides when the grab ends; once the player is gone, any
+        /// client sends it.
         /// </summary>
         private void StopGrab()
         {
@@ -338,6 +346,14 @@ namespace MivaRo.SmartZombies
             SmartZombiesPlugin.LogMessage(
                 "Zombie finished grabbing player.");
         }
+
+        // A zombie destroyed mid-grab frees its player for other zombies.
+        private void OnDestroy()
+        {
+            if (isGrabbing && grabbedView != null)
+                ActiveTargets.Remove(grabbedView.ViewID);
+        }
+
         /// <summary>
         /// Adds the grab component only to NPC zombies, and only once per object.
         /// </summary>

@@ -157,6 +157,31 @@ public class JobTests : IDisposable
             Assert.True(on == log.Contains(act), act);
     }
 
+    [Fact]
+    public void A_grab_frees_its_player_when_the_zombie_goes_and_ends_when_the_player_goes()
+    {
+        Character player = StartRun(d =>
+        {
+            d.automaticZombieSpawning = true; d.zombieCount = 2; d.initialSpawnDelay = 0f; d.spawnDistance = 12f;
+            d.climbingLunge = d.helpingHand = d.itemThrowing = d.kicking = d.aggressiveRunning = d.zombieBoost = false;
+        });
+        EngineLoop.Run(200, 0.02f);
+        player.input.movementInput = Vector2.up;
+        EngineLoop.Run(40, 0.02f);
+        player.input.movementInput = Vector2.zero;
+        SmartZombieGrab[] zombies = UnityEngine.Object.FindObjectsOfType<SmartZombieGrab>();
+        foreach (SmartZombieGrab zombie in zombies)
+            zombie.transform.position = new Vector3(zombie == zombies[0] ? -1f : 1f, 0f, 15.5f);
+        EngineLoop.Tick(0.02f);
+        SmartZombieGrab grabber = zombies.Single(z => z.IsGrabbing), other = zombies.Single(z => !z.IsGrabbing);
+        UnityEngine.Object.Destroy(grabber.gameObject);
+        EngineLoop.Tick(0.02f);
+        Assert.True(other.IsGrabbing);
+        UnityEngine.Object.Destroy(player.gameObject);
+        EngineLoop.Tick(0.02f);
+        Assert.False(other.IsGrabbing);
+    }
+
     [Theory, InlineData(true), InlineData(false)]
     public void Creatures_act_on_smart_zombies_only_while_their_settings_are_on(bool on)
     {
