@@ -604,11 +604,12 @@ namespace MivaRo.SmartZombies
                 if (other == null || other == this)
                     continue;
 
-                // Only free zombies are considered, so a zombie already in a pair cannot be taken
-                // twice.
+                // Only free zombies are considered, so a zombie already in a pair, or still in its
+                // retry cooldown, cannot be taken.
                 if (
                     !other.enabled ||
                     other.role != BoostRole.None ||
+                    Time.time < other.nextAttemptTime ||
                     other.zombie == null ||
                     other.character == null
                 )

@@ -77,7 +77,7 @@ namespace MivaRo.SmartZombies
                     skipWarningLight == null ||
                     trackCrisisZombie == null)
                 {
-                    SmartZombiesPlugin.LogMessage(
+                    SmartZombiesPlugin.LogError(
                         "[ZombieCrisis] ERROR: Required methods not found.");
                     return;
                 }
@@ -99,7 +99,7 @@ namespace MivaRo.SmartZombies
                 return;
             }
 
-            SmartZombiesPlugin.LogMessage(
+            SmartZombiesPlugin.LogError(
                 "[ZombieCrisis] ERROR: ZombieCrisis assembly not found. " +
                 "Compatibility patches were not installed.");
         }
