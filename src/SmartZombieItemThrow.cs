@@ -398,7 +398,7 @@ public class SmartZombieItemThrow : MonoBehaviourPun
         if (heldItem != null)
         {
             // Something outside this component changed the item's state. Only this client's held
-            // state is cleared, and no RPC is sent.
+            // state is cleared, and no RPC is sent; other clients stop pinning it in FixedUpdate.
             if (heldItem.itemState != ItemState.Held)
             {
                 Debug.LogWarning(
@@ -1455,9 +1455,11 @@ public class SmartZombieItemThrow : MonoBehaviourPun
         if (!zombie.isNPCZombie)
             return;
 
+        // An item that left Held state, e.g. taken by another character, is no longer pinned.
         if (
             heldItem == null ||
-            heldItem.rig == null
+            heldItem.rig == null ||
+            heldItem.itemState != ItemState.Held
         )
             return;
 
