@@ -91,9 +91,7 @@ namespace MivaRo.SmartZombies
 
         private void Update()
         {
-            Character chr = character;
-            PhotonView view = photonView;
-            if (chr == null || view == null)
+            if (character == null || photonView == null)
             {
                 return;
             }
@@ -103,7 +101,7 @@ namespace MivaRo.SmartZombies
                 return;
             }
 
-            if (!view.IsMine)
+            if (!photonView.IsMine)
             {
                 return;
             }
@@ -117,12 +115,12 @@ namespace MivaRo.SmartZombies
             // waits a full interval.
             nextCheckTime = Time.time + CheckInterval;
 
-            if (chr.data == null)
+            if (character.data == null)
             {
                 return;
             }
 
-            if (!chr.data.isGrounded)
+            if (!character.data.isGrounded)
             {
                 return;
             }
@@ -149,13 +147,12 @@ namespace MivaRo.SmartZombies
                 return;
             }
 
-            view.RPC("RPCA_RainSlip", RpcTarget.All);
+            photonView.RPC("RPCA_RainSlip", RpcTarget.All);
         }
 
         private bool IsInsideActiveRainZone()
         {
-            Character chr = character;
-            if (chr == null)
+            if (character == null)
             {
                 return false;
             }
@@ -171,7 +168,7 @@ namespace MivaRo.SmartZombies
                     continue;
                 }
 
-                if ((int)storm.stormType != (int)StormType.Rain)
+                if (storm.stormType != StormType.Rain)
                 {
                     continue;
                 }
@@ -187,7 +184,7 @@ namespace MivaRo.SmartZombies
                     continue;
                 }
 
-                if (!zone.windZoneBounds.Contains(chr.Center))
+                if (!zone.windZoneBounds.Contains(character.Center))
                 {
                     continue;
                 }
@@ -206,13 +203,12 @@ namespace MivaRo.SmartZombies
                 return;
             }
 
-            Character chr = character;
-            if (chr == null || chr.data == null)
+            if (character == null || character.data == null)
             {
                 return;
             }
 
-            MushroomZombie zombie = chr.GetComponent<MushroomZombie>();
+            MushroomZombie zombie = character.GetComponent<MushroomZombie>();
             if (zombie == null || !zombie.isNPCZombie)
             {
                 return;
@@ -220,22 +216,22 @@ namespace MivaRo.SmartZombies
 
             // Each client checks its own copy, so a zombie that is already falling is not knocked
             // down again.
-            if (chr.data.fallSeconds >= 0.01f)
+            if (character.data.fallSeconds >= 0.01f)
             {
                 return;
             }
 
-            chr.RPCA_Fall(2f, 0f);
+            character.RPCA_Fall(2f, 0f);
 
             // Body parts come from the private GetBodypartRig through Traverse, and a missing
             // rigidbody simply gets no impulse. Unlike the banana and jellyfish slips, no sound is
             // played.
-            Rigidbody rightFoot = Traverse.Create(chr).Method("GetBodypartRig", BodypartType.Foot_R).GetValue<Rigidbody>();
-            Rigidbody leftFoot = Traverse.Create(chr).Method("GetBodypartRig", BodypartType.Foot_L).GetValue<Rigidbody>();
-            Rigidbody hips = Traverse.Create(chr).Method("GetBodypartRig", BodypartType.Hip).GetValue<Rigidbody>();
-            Rigidbody head = Traverse.Create(chr).Method("GetBodypartRig", BodypartType.Head).GetValue<Rigidbody>();
+            Rigidbody rightFoot = Traverse.Create(character).Method("GetBodypartRig", BodypartType.Foot_R).GetValue<Rigidbody>();
+            Rigidbody leftFoot = Traverse.Create(character).Method("GetBodypartRig", BodypartType.Foot_L).GetValue<Rigidbody>();
+            Rigidbody hips = Traverse.Create(character).Method("GetBodypartRig", BodypartType.Hip).GetValue<Rigidbody>();
+            Rigidbody head = Traverse.Create(character).Method("GetBodypartRig", BodypartType.Head).GetValue<Rigidbody>();
 
-            Vector3 direction = chr.data.lookDirection_Flat;
+            Vector3 direction = character.data.lookDirection_Flat;
             if (rightFoot != null)
             {
                 rightFoot.AddForce((direction + Vector3.up) * 200f, ForceMode.Impulse);

@@ -14,12 +14,12 @@ namespace MivaRo.SmartZombies
     {
         private static void Postfix(MushroomZombie __instance)
         {
-            // The Object casts make these comparisons use Unity's overloaded equality, so a
-            // destroyed object also counts as null.
-            if ((Object)__instance == (Object)null) return;
+            // These comparisons use Unity's overloaded equality, so a destroyed object also
+            // counts as null.
+            if (__instance == null) return;
 
             // Ensure component exists.
-            if ((Object)__instance.GetComponent<SmartZombieAggro>() == (Object)null)
+            if (__instance.GetComponent<SmartZombieAggro>() == null)
             {
                 __instance.gameObject.AddComponent<SmartZombieAggro>();
             }
@@ -35,14 +35,14 @@ namespace MivaRo.SmartZombies
         // Prefix receives the original method args so we can override forceSprint.
         private static void Prefix(MushroomZombie __instance, ref bool forceSprint)
         {
-            if ((Object)__instance == (Object)null) return;
+            if (__instance == null) return;
             // Only the owner (the one with IsMine) may modify this.
-            if ((Object)__instance.photonView == (Object)null || !__instance.photonView.IsMine) return;
+            if (__instance.photonView == null || !__instance.photonView.IsMine) return;
 
             var aggro = __instance.GetComponent<SmartZombieAggro>();
             // The global aggressiveRunning setting and this zombie's IsAggressive flag must both
             // be true; otherwise the caller's forceSprint value passes through unchanged.
-            if (ZombieModeSettings.ActiveData.aggressiveRunning && (Object)aggro != (Object)null && aggro.IsAggressive)
+            if (ZombieModeSettings.ActiveData.aggressiveRunning && aggro != null && aggro.IsAggressive)
             {
                 forceSprint = true;
             }
