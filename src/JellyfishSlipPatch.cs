@@ -27,10 +27,9 @@ namespace MivaRo.SmartZombies
                 return true;
             }
 
-            Character hitCharacter;
             // The collider can belong to any ragdoll part. This lookup resolves it to its
             // Character, and anything that is not a character gets the original behaviour.
-            if (!CharacterRagdoll.TryGetCharacterFromCollider(other, out hitCharacter))
+            if (!CharacterRagdoll.TryGetCharacterFromCollider(other, out Character hitCharacter))
             {
                 return true;
             }

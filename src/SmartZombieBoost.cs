@@ -96,11 +96,11 @@ namespace MivaRo.SmartZombies
 
         /// <summary>
         /// A character counts as above the support when it is at least 1.5 higher and within 5
-        /// horizontally; the value 1.5 also serves as the post-boost hold time in seconds in both
-        /// update methods.
+        /// horizontally. BoostHoldTime is the post-boost hold in seconds in both update methods.
         /// </summary>
         private const float PlayerAboveSearchRadius = 5f;
         private const float PlayerAboveMinHeight = 1.5f;
+        private const float BoostHoldTime = 1.5f;
 
         private const float PairSearchInterval = 0.5f;
 
@@ -263,7 +263,7 @@ namespace MivaRo.SmartZombies
             foreach (Vector3 dir in directions)
             {
                 Vector3 end =
-                    center + dir * 2f;
+                    center + dir * WallSearchDistance;
 
                 RaycastHit hit =
                     HelperFunctions.LineCheck(
@@ -891,9 +891,6 @@ namespace MivaRo.SmartZombies
                 return;
             role = BoostRole.Support;
 
-
-            role = BoostRole.Support;
-
             partnerViewId =
                 partnerId;
 
@@ -919,8 +916,6 @@ namespace MivaRo.SmartZombies
         {
             if (!ZombieModeSettings.ActiveData.zombieBoost)
                 return;
-            role = BoostRole.Climber;
-
             role = BoostRole.Climber;
 
             partnerViewId =
@@ -1042,7 +1037,7 @@ namespace MivaRo.SmartZombies
 
                 if (
     Time.time >=
-    pairStartTime + PlayerAboveMinHeight
+    pairStartTime + BoostHoldTime
 )
                 {
                     Log?.LogInfo(
@@ -1110,7 +1105,7 @@ namespace MivaRo.SmartZombies
             {
                 if (
     Time.time >=
-    pairStartTime + PlayerAboveMinHeight
+    pairStartTime + BoostHoldTime
 )
                 {
                     EndPair();

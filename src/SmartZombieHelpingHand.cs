@@ -187,8 +187,8 @@ namespace MivaRo.SmartZombies
     [HarmonyPatch(typeof(CharacterGrabbing), "FixedUpdate")]
     internal static class SmartZombieHelpingPlayerPatch
     {
-        private const float HelpDistance = 4f;
-        private const float HelpAngle = 60f;
+        internal const float HelpDistance = 4f;
+        internal const float HelpAngle = 60f;
         private const float RequestInterval = 0.12f;
         /// <summary>
         /// Earliest time at which each zombie, keyed by view ID, may get another request from this
@@ -375,11 +375,9 @@ namespace MivaRo.SmartZombies
         /// </summary>
         private static float GetNextRequestTime(int zombieViewID)
         {
-            float nextRequestTime;
-
             if (NextRequestTime.TryGetValue(
                     zombieViewID,
-                    out nextRequestTime))
+                    out float nextRequestTime))
             {
                 return nextRequestTime;
             }

@@ -184,10 +184,10 @@ namespace MivaRo.SmartZombies
                     helper.data.lookDirection,
                     zombieCharacter.Center - helper.Center);
 
-            // The literals 4 and 60 match HelpDistance and HelpAngle in
-            // SmartZombieHelpingPlayerPatch, so the sender and this check agree on the geometry.
-            if (distance > 4f ||
-                angle > 60f ||
+            // HelpDistance and HelpAngle are SmartZombieHelpingPlayerPatch's own, so the sender
+            // and this check agree on the geometry.
+            if (distance > SmartZombieHelpingPlayerPatch.HelpDistance ||
+                angle > SmartZombieHelpingPlayerPatch.HelpAngle ||
                 !CharacterGrabbing.TargetCanBeHelped(
                 zombieCharacter,
                 pullTarget))

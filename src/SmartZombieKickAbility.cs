@@ -600,6 +600,6 @@ internal class SmartZombieKick : MonoBehaviourPun
             RpcTarget.All,
             force,
             target.Center,
-            2f);
+            ForceRadius);
     }
 }

@@ -614,7 +614,7 @@ namespace MivaRo.SmartZombies
 
             if (PhotonNetwork.InRoom &&
                 PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(
-                    "MivaRo_SZ_RunStartTime",
+                    ZombieModeSettings.RunStartTimeKey,
                     out object startValue) &&
                 startValue is double storedStartTime)
             {

@@ -96,12 +96,11 @@ internal static class ZombieModeLocalization
     {
         // Receives the whole row for the key, so the language choice below works on one array
         // without a second dictionary lookup.
-        string[] values;
         // TryGetValue does a single hash lookup with the dictionary's default, case-sensitive
         // string comparison, so "zombie count" does not match the "Zombie Count" row. A null key
         // makes the dictionary throw ArgumentNullException rather than take this branch, so
         // callers must pass a non-null string.
-        if (!Texts.TryGetValue(english, out values))
+        if (!Texts.TryGetValue(english, out string[] values))
         {
             // An unknown key comes back unchanged, so the menu shows the untranslated input
             // instead of failing. GetDescription relies on this: its default arm forwards text

@@ -69,7 +69,7 @@ namespace MivaRo.SmartZombies
         private const string LaunchSettingsKey = "MivaRo_SZ_LaunchSettings";
         private const string RunActiveKey = "MivaRo_SZ_RunActive";
         private const string RunSettingsKey = "MivaRo_SZ_RunSettings";
-        private const string RunStartTimeKey = "MivaRo_SZ_RunStartTime";
+        internal const string RunStartTimeKey = "MivaRo_SZ_RunStartTime";
         private static readonly string SettingsPath = Path.Combine(Paths.ConfigPath, "SmartZombies.json");
 
         /// <summary>
