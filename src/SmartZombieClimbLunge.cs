@@ -166,8 +166,8 @@ namespace MivaRo.SmartZombies
         private static void Postfix(MushroomZombie __instance)
         {
             if (__instance == null) return;
-            SmartZombieClimbLunge cl = __instance.GetComponent<SmartZombieClimbLunge>();
-            if (cl != null) cl.AfterZombieUpdate();
+            SmartZombieClimbLunge climbLunge = __instance.GetComponent<SmartZombieClimbLunge>();
+            if (climbLunge != null) climbLunge.AfterZombieUpdate();
         }
     }
 }

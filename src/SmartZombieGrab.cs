@@ -216,7 +216,7 @@ namespace MivaRo.SmartZombies
         /// on, since that client controls the player's position.
         /// </summary>
         void FixedUpdate()
-            {
+        {
             if (!isGrabbing ||
                 zombieCharacter == null)
                 return;

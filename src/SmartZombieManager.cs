@@ -460,10 +460,7 @@ namespace MivaRo.SmartZombies
                 return;
             }
 
-            if (!crisisZombies.Add(zombie))
-            {
-                // Already tracked.
-            }
+            crisisZombies.Add(zombie);
         }
 
         // despawn zombie after some time
@@ -489,7 +486,7 @@ namespace MivaRo.SmartZombies
             }
             // Destroyed zombies are dropped after the loop, because the dictionary cannot change
             // while it is being enumerated.
-            foreach (var v in stale) zombieCleanupTimes.Remove(v);
+            foreach (var zombie in stale) zombieCleanupTimes.Remove(zombie);
             foreach (var zombie in cleanup)
             {
                 if (zombie == null) continue;
@@ -710,17 +707,17 @@ namespace MivaRo.SmartZombies
         {
             if (!groups.TryGetValue(groupId, out var group)) return;
 
-            var regsForGroup = new List<MushroomZombie>();
+            var groupZombies = new List<MushroomZombie>();
             foreach (var kvp in zombieGroups)
             {
-                if (kvp.Value == groupId) regsForGroup.Add(kvp.Key);
+                if (kvp.Value == groupId) groupZombies.Add(kvp.Key);
             }
-            foreach (var v in regsForGroup)
+            foreach (var zombie in groupZombies)
             {
-                zombieGroups.Remove(v);
-                SmartZombies.Remove(v);
-                zombieDeathTimes.Remove(v);
-                zombieCleanupTimes.Remove(v);
+                zombieGroups.Remove(zombie);
+                SmartZombies.Remove(zombie);
+                zombieDeathTimes.Remove(zombie);
+                zombieCleanupTimes.Remove(zombie);
             }
 
             pendingGroupCompletions.Remove(groupId);
@@ -854,8 +851,7 @@ namespace MivaRo.SmartZombies
                 return false;
             }
 
-            bool heldDown = heldDownField.GetValue(weapon) is bool value && value;
-            return heldDown;
+            return heldDownField.GetValue(weapon) is bool heldDown && heldDown;
         }
 
         /// <summary>
